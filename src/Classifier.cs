@@ -4,6 +4,14 @@ using System.IO;
 
 namespace SolvaLio.VideoHelper
 {
+    /// <summary>Main folder grouping; None puts every file in 全部视频.</summary>
+    public enum GroupMode { Orientation, Resolution, Duration, None }
+
+    /// <summary>Sub-folders under each group.</summary>
+    public enum SubMode { None, Year, YearMonth, Date, Format }
+
+    public enum FileOp { Copy, Move }
+
     /// <summary>
     /// Sources that do not exist are skipped. Output is created when missing.
     /// </summary>
