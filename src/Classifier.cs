@@ -147,6 +147,9 @@ namespace SolvaLio.VideoHelper
                 return result;
             }
 
+            // 取消按钮只设 _cancel，探测和复制途中也要看它，不能只看 verify
+            Func<bool> keepGoing = delegate { return !_cancel && (verify == null || verify()); };
+
             // 第一遍：探测视频信息
             bool needProbe = NeedProbe(_o.Group, _o.Sub) && VideoMeta.IsAvailable;
             // Without ffmpeg there is no probing: infos stays null, every file groups as 未知, and
@@ -158,7 +161,7 @@ namespace SolvaLio.VideoHelper
                 infos = VideoMeta.ProbeAll(files, delegate (int done, int total, string name, double frac)
                 {
                     if (report != null) report(done, total * 2, name, 0);
-                }, verify);
+                }, keepGoing);
                 if (_cancel || verify != null && !verify())
                 {
                     result.Cancelled = true;
@@ -220,7 +223,7 @@ namespace SolvaLio.VideoHelper
                             double f = size > 0 ? (double)done / size : 1;
                             report(files.Count + idx, files.Count * 2, name, f);
                         };
-                        CopyWithProgress(path, dest, prog, verify);
+                        CopyWithProgress(path, dest, prog, keepGoing);
                         // The source is deleted only after the copy finished. If the delete
                         // throws, the file counts as failed while the copy stays at dest.
                         if (_o.Op == FileOp.Move) File.Delete(path);

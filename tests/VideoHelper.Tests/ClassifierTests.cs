@@ -203,6 +203,26 @@ namespace SolvaLio.VideoHelper.Tests
             Assert.StartsWith("无法创建保存位置", r.FatalError);
             Assert.Equal(0, r.Processed);
         }
+
+        [Fact]
+        public void CancelStopsCopyInProgress()
+        {
+            Add(null, "big.mp4", 3 << 20);
+            ClassifyOptions opt = new ClassifyOptions();
+            opt.Sources.Add(_src);
+            opt.Output = _out;
+            opt.Group = GroupMode.None;
+            opt.Sub = SubMode.None;
+            Classifier clf = new Classifier(opt);
+            // 复制途中（第一块写完后）点「取消」；verify 像窗口那样一直为 true
+            ClassifyResult r = clf.Run(delegate (int done, int total, string name, double frac)
+            {
+                if (frac > 0) clf.Cancel();
+            }, delegate { return true; });
+            Assert.True(r.Cancelled);
+            Assert.Equal(0, r.Processed);
+            Assert.Empty(Directory.GetFiles(_out, "*", SearchOption.AllDirectories));
+        }
     }
 
     public class VideoInfoTests
