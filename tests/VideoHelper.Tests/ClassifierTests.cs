@@ -68,9 +68,9 @@ namespace SolvaLio.VideoHelper.Tests
         }
 
         /// <summary>
-        /// Built as MainWindow.StartRun builds it, with a verify that keeps going.
+        /// Built as MainWindow.StartRun builds it.
         /// </summary>
-        private ClassifyResult Run(GroupMode group, SubMode sub, FileOp op = FileOp.Copy, bool subfolders = false)
+        private ClassifyOptions Options(GroupMode group, SubMode sub, FileOp op = FileOp.Copy, bool subfolders = false)
         {
             ClassifyOptions opt = new ClassifyOptions();
             opt.Sources.Add(_src);
@@ -79,7 +79,15 @@ namespace SolvaLio.VideoHelper.Tests
             opt.Group = group;
             opt.Sub = sub;
             opt.Op = op;
-            return new Classifier(opt).Run(delegate { }, delegate { return true; });
+            return opt;
+        }
+
+        /// <summary>
+        /// A run with a verify that keeps going, as the window's does until FinishRun.
+        /// </summary>
+        private ClassifyResult Run(GroupMode group, SubMode sub, FileOp op = FileOp.Copy, bool subfolders = false)
+        {
+            return new Classifier(Options(group, sub, op, subfolders)).Run(delegate { }, delegate { return true; });
         }
 
         private bool Written(params string[] parts)
@@ -208,12 +216,7 @@ namespace SolvaLio.VideoHelper.Tests
         public void CancelStopsCopyInProgress()
         {
             Add(null, "big.mp4", 3 << 20);
-            ClassifyOptions opt = new ClassifyOptions();
-            opt.Sources.Add(_src);
-            opt.Output = _out;
-            opt.Group = GroupMode.None;
-            opt.Sub = SubMode.None;
-            Classifier clf = new Classifier(opt);
+            Classifier clf = new Classifier(Options(GroupMode.None, SubMode.None));
             // 复制途中（第一块写完后）点「取消」；verify 像窗口那样一直为 true
             ClassifyResult r = clf.Run(delegate (int done, int total, string name, double frac)
             {
