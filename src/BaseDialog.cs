@@ -87,13 +87,15 @@ namespace SolvaLio.VideoHelper
             cb.Background = System.Windows.Media.Brushes.Transparent;
             cb.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1A1A1A"));
             // Drops the default button chrome. The text binds to the button's Content and
-            // Foreground, so the hover trigger's white foreground reaches it, and the red
+            // Foreground. The hover trigger's white foreground goes on the text named "tx", because
+            // the Foreground set above outranks a trigger on the button itself, and the red
             // background goes on the border named "bd".
             ControlTemplate cbTpl = new ControlTemplate(typeof(Button));
             System.Windows.FrameworkElementFactory cbBorder = new System.Windows.FrameworkElementFactory(typeof(Border));
             cbBorder.Name = "bd";
             cbBorder.SetValue(Border.BackgroundProperty, System.Windows.Media.Brushes.Transparent);
             System.Windows.FrameworkElementFactory cbTxt = new System.Windows.FrameworkElementFactory(typeof(TextBlock));
+            cbTxt.Name = "tx";
             cbTxt.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding("Content") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent) });
             cbTxt.SetBinding(TextBlock.ForegroundProperty, new System.Windows.Data.Binding("Foreground") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent) });
             cbTxt.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
@@ -102,7 +104,7 @@ namespace SolvaLio.VideoHelper
             cbTpl.VisualTree = cbBorder;
             Trigger cbHot = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
             cbHot.Setters.Add(new Setter(Border.BackgroundProperty, new SolidColorBrush((Color)ColorConverter.ConvertFromString("#C42B1C")), "bd"));
-            cbHot.Setters.Add(new Setter(Control.ForegroundProperty, System.Windows.Media.Brushes.White));
+            cbHot.Setters.Add(new Setter(TextBlock.ForegroundProperty, System.Windows.Media.Brushes.White, "tx"));
             cbTpl.Triggers.Add(cbHot);
             cb.Template = cbTpl;
             cb.Click += delegate (object s, System.Windows.RoutedEventArgs e)

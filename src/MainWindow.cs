@@ -674,6 +674,7 @@ namespace SolvaLio.VideoHelper
             border.SetValue(Border.CornerRadiusProperty, new CornerRadius(radius));
             border.SetValue(FrameworkElement.SnapsToDevicePixelsProperty, true);
             FrameworkElementFactory tb = new FrameworkElementFactory(typeof(TextBlock));
+            tb.Name = "tb";
             // Content is bound straight into a TextBlock's Text. Buttons using this template
             // should therefore carry string content.
             tb.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding("Content") { RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent) });
@@ -685,9 +686,9 @@ namespace SolvaLio.VideoHelper
 
             Trigger hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
             hover.Setters.Add(new Setter(Border.BackgroundProperty, new SolidColorBrush((Color)ColorConverter.ConvertFromString(hoverBg)), "bd"));
-            // This Setter has no target name, so it sets the Button's own Foreground. The
-            // TextBlock in the template is bound to that, so the text colour changes on hover.
-            hover.Setters.Add(new Setter(Control.ForegroundProperty, new SolidColorBrush((Color)ColorConverter.ConvertFromString(hoverFg))));
+            // This Setter targets the TextBlock "tb" itself. A Setter on the Button's own Foreground
+            // would lose to the Foreground its callers set locally, so the text colour would not change.
+            hover.Setters.Add(new Setter(TextBlock.ForegroundProperty, new SolidColorBrush((Color)ColorConverter.ConvertFromString(hoverFg)), "tb"));
             t.Triggers.Add(hover);
             return t;
         }
