@@ -53,6 +53,7 @@ namespace SolvaLio.VideoHelper
         Classifier _clf;
         volatile bool _running;
         DateTime _runStart;
+        string _runOut;     // 上次整理写入的位置，再选保存位置前「打开保存位置」打开它
 
         public MainWindow()
         {
@@ -881,13 +882,14 @@ namespace SolvaLio.VideoHelper
             string dir = FolderPicker.Pick(this, "选择保存位置", string.IsNullOrEmpty(_outBox.Text) ? LastDir() : _outBox.Text);
             if (dir == null) return;
             _outBox.Text = dir;
+            if (!_running) _runOut = null;
             _openLink.Visibility = Visibility.Visible;
             SaveConfig();
         }
 
         void OpenOutput()
         {
-            string o = _outBox.Text;
+            string o = _runOut ?? _outBox.Text;
             if (Directory.Exists(o))
                 try { Process.Start("explorer.exe", "\"" + o + "\""); }
                 catch (Exception) { }
@@ -956,6 +958,7 @@ namespace SolvaLio.VideoHelper
             // start-up is already refused.
             _running = true;
             _runStart = DateTime.Now;
+            _runOut = outDir;
             _startBtn.Content = "整理中…";
             _cancelBtn.Visibility = Visibility.Visible;
             _progress.Value = 0;
@@ -1074,7 +1077,7 @@ namespace SolvaLio.VideoHelper
             sb.Append("已整理 ").Append(r.Written).Append(" 个");
             if (r.Skipped > 0) sb.Append("，跳过 ").Append(r.Skipped).Append(" 个重复视频");
             if (r.Failed > 0) sb.Append("，").Append(r.Failed).Append(" 个失败");
-            sb.Append("。\r\n\r\n保存位置：").Append(_outBox.Text);
+            sb.Append("。\r\n\r\n保存位置：").Append(_runOut);
             if (r.Failures.Count > 0)
             {
                 sb.Append("\r\n\r\n有文件处理失败，例如：\r\n");
