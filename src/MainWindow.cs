@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using System.Security.Principal;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using ShellIO = System.Windows.Shell;
-using Microsoft.Win32;
+using System.Windows.Shell;
 using System.Reflection;
 using System.Windows.Documents;
 using System.Windows.Input;
@@ -77,7 +75,7 @@ namespace SolvaLio.VideoHelper
 
             // WindowChrome 仅用于识别标题栏拖动区、边缘缩放；
             // 标题栏高度与视觉高度一致（46），真正的按钮仍然用 HitTest 可见的 Button
-            ShellIO.WindowChrome chrome = new ShellIO.WindowChrome();
+            WindowChrome chrome = new WindowChrome();
             // This matches the 46-pixel title row in BuildUi, so only the title bar works as a
             // drag area.
             chrome.CaptionHeight = 46;
@@ -85,7 +83,7 @@ namespace SolvaLio.VideoHelper
             chrome.GlassFrameThickness = new Thickness(0);
             chrome.CornerRadius = new CornerRadius(0);
             chrome.UseAeroCaptionButtons = false;
-            System.Windows.Shell.WindowChrome.SetWindowChrome(this, chrome);
+            WindowChrome.SetWindowChrome(this, chrome);
 
             BuildUi();
             // LoadConfig writes into controls created by BuildUi, so it must run after it.
@@ -185,7 +183,7 @@ namespace SolvaLio.VideoHelper
             // Without this flag the 46-pixel caption area set by WindowChrome would take clicks as
             // window drags, and these buttons would not respond. The links and the clickable title
             // are marked the same way.
-            ShellIO.WindowChrome.SetIsHitTestVisibleInChrome(right, true);
+            WindowChrome.SetIsHitTestVisibleInChrome(right, true);
             DockPanel.SetDock(right, Dock.Right);
             right.Children.Add(CaptionButton("─", delegate { WindowState = WindowState.Minimized; }));
             right.Children.Add(CaptionButton("□", delegate { WindowState = (WindowState == WindowState.Maximized) ? WindowState.Normal : WindowState.Maximized; }));
@@ -196,7 +194,7 @@ namespace SolvaLio.VideoHelper
             rightLinks.Orientation = Orientation.Horizontal;
             rightLinks.VerticalAlignment = VerticalAlignment.Center;
             rightLinks.Margin = new Thickness(0, 0, 14, 0);
-            ShellIO.WindowChrome.SetIsHitTestVisibleInChrome(rightLinks, true);
+            WindowChrome.SetIsHitTestVisibleInChrome(rightLinks, true);
             DockPanel.SetDock(rightLinks, Dock.Right);
             rightLinks.Children.Add(TextLink("法律声明", delegate { ShowLegal(); }));
             rightLinks.Children.Add(TextLink("关于", delegate { ShowAbout(); }));
@@ -209,7 +207,7 @@ namespace SolvaLio.VideoHelper
             title.Background = Brushes.Transparent;
             title.ToolTip = "关于 元圭视频助手";
             title.MouseLeftButtonUp += delegate { ShowAbout(); };
-            ShellIO.WindowChrome.SetIsHitTestVisibleInChrome(title, true);
+            WindowChrome.SetIsHitTestVisibleInChrome(title, true);
             DockPanel.SetDock(title, Dock.Left);
             dock.Children.Add(title);
 
