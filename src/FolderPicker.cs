@@ -165,7 +165,7 @@ namespace SolvaLio.VideoHelper
                 {
                     // The start folder can only be selected once the dialog window exists, which
                     // BFFM_INITIALIZED signals.
-                    if (msg == (int)BFFM_INITIALIZED && initPtr != IntPtr.Zero)
+                    if (msg == BFFM_INITIALIZED && initPtr != IntPtr.Zero)
                         SendMessage(hwnd, BFFM_SETSELECTIONW, (IntPtr)1, initPtr); // wParam=1：lParam 为路径字符串
                     return 0;
                 };

@@ -633,7 +633,7 @@ namespace SolvaLio.VideoHelper
             b.Tag = on;
             b.Background = on ? Palette.BrushOrange : Palette.BrushWhite;
             b.BorderBrush = on ? Palette.BrushOrange : Palette.BrushBorder;
-            b.Foreground = on ? Brushes.White : (Brush)Palette.BrushFgBody;
+            b.Foreground = on ? Brushes.White : Palette.BrushFgBody;
         }
 
         static ControlTemplate OutlinedTemplate(double radius)
