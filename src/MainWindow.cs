@@ -929,16 +929,14 @@ namespace SolvaLio.VideoHelper
                     "保存位置选在了要扫描的文件夹里面。整理后的视频会被放进源文件夹，下次再整理时可能被重复扫描。\r\n\r\n建议换一个源文件夹之外的位置。仍要继续吗？", "仍然继续");
                 // ShowDialog returns a nullable bool. Closing the dialog gives null, which counts
                 // as "no".
-                bool ok = c.ShowDialog() == true;
-                if (!ok) return;
+                if (c.ShowDialog() != true) return;
             }
             if (_op == FileOp.Move)
             {
                 ConfirmDialog c = new ConfirmDialog(this,
                     "确认移动",
                     "当前是「移动」模式：整理后原始视频会被移走，原位置不再保留。\r\n\r\n第一次使用建议先选「复制」，确认结果无误后再切换。确定继续吗？", "开始移动");
-                bool ok = c.ShowDialog() == true;
-                if (!ok) return;
+                if (c.ShowDialog() != true) return;
             }
 
             // The options are copied out of the UI fields here. Changes made during a run do not
