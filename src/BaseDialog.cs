@@ -27,7 +27,7 @@ namespace SolvaLio.VideoHelper
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             ResizeMode = ResizeMode.NoResize;
             ShowInTaskbar = false;
-            Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#FFFFFF"));
+            Background = Palette.BrushWhite;
             FontFamily = Palette.FontMain;
             Foreground = Palette.BrushFgBody;
 
@@ -66,14 +66,14 @@ namespace SolvaLio.VideoHelper
             // Otherwise the last child, the close button, would fill the bar instead of docking
             // right.
             titleBar.LastChildFill = false;
-            titleBar.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#F8FAFC"));
+            titleBar.Background = Palette.BrushBgMain;
             TextBlock t = new TextBlock();
             t.Text = title;
             t.FontSize = 14;
             t.FontFamily = Palette.FontMedium;
             t.VerticalAlignment = VerticalAlignment.Center;
             t.Margin = new Thickness(14,0,0,0);
-            t.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1A1A1A"));
+            t.Foreground = Palette.BrushFgStrong;
             titleBar.Children.Add(t);
             Button cb = new Button();
             cb.Content = "✕";
@@ -85,7 +85,7 @@ namespace SolvaLio.VideoHelper
             cb.Focusable = false;
             cb.Cursor = System.Windows.Input.Cursors.Hand;
             cb.Background = System.Windows.Media.Brushes.Transparent;
-            cb.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1A1A1A"));
+            cb.Foreground = Palette.BrushFgStrong;
             // Drops the default button chrome. The text binds to the button's Content and
             // Foreground. The hover trigger's white foreground goes on the text named "tx", because
             // the Foreground set above outranks a trigger on the button itself, and the red

@@ -26,7 +26,7 @@ namespace SolvaLio.VideoHelper
             {
                 Text = message, TextWrapping = TextWrapping.Wrap, LineHeight = 21,
                 FontFamily = Palette.FontMedium, FontSize = 13,
-                Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#333333"))
+                Foreground = Palette.BrushFgBody
             };
             Grid.SetRow(msg, 0);
             grid.Children.Add(msg);
@@ -37,7 +37,7 @@ namespace SolvaLio.VideoHelper
                 Margin = new Thickness(0, 18, 0, 0)
             };
             Grid.SetRow(btns, 1);
-            var cancel = DlgButton("取消", "#E5E7EB", new SolidColorBrush((Color)ColorConverter.ConvertFromString("#1A1A1A")));
+            var cancel = DlgButton("取消", "#E5E7EB", Palette.BrushFgStrong);
             // Assigning DialogResult also closes a modal window, so no separate Close call is
             // needed.
             cancel.Click += delegate { DialogResult = false; };
@@ -87,7 +87,7 @@ namespace SolvaLio.VideoHelper
             {
                 Text = message, TextWrapping = TextWrapping.Wrap, LineHeight = 21,
                 FontFamily = Palette.FontMedium, FontSize = 13,
-                Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#333333"))
+                Foreground = Palette.BrushFgBody
             };
             Grid.SetRow(msg, 0);
             grid.Children.Add(msg);
