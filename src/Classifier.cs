@@ -120,10 +120,10 @@ namespace SolvaLio.VideoHelper
         /// report gets (done, total, name, fraction) with total equal to twice the file count: the
         /// first half is probing, the second half is filing. With 10 files, probing reports up to
         /// 10 of 20, and file i reports 10+i while copying and 10+i+1 once done. Without probing
-        /// the bar starts at half. verify returning false cancels; it is checked before each file
+        /// the bar starts at half. keepRunning returning false cancels; it is checked before each file
         /// and each copy chunk.
         /// </summary>
-        public ClassifyResult Run(Action<int, int, string, double> report, Func<bool> verify)
+        public ClassifyResult Run(Action<int, int, string, double> report, Func<bool> keepRunning)
         {
             DateTime t0 = DateTime.Now;
             ClassifyResult result = new ClassifyResult();
@@ -147,8 +147,8 @@ namespace SolvaLio.VideoHelper
                 return result;
             }
 
-            // 取消按钮只设 _cancel，探测和复制途中也要看它，不能只看 verify
-            Func<bool> keepGoing = delegate { return !_cancel && (verify == null || verify()); };
+            // 取消按钮只设 _cancel，探测和复制途中也要看它，不能只看 keepRunning
+            Func<bool> keepGoing = delegate { return !_cancel && (keepRunning == null || keepRunning()); };
 
             // 第一遍：探测视频信息
             bool needProbe = NeedProbe(_o.Group, _o.Sub) && VideoMeta.IsAvailable;
@@ -162,7 +162,7 @@ namespace SolvaLio.VideoHelper
                 {
                     if (report != null) report(done, total * 2, name, 0);
                 }, keepGoing);
-                if (_cancel || verify != null && !verify())
+                if (_cancel || keepRunning != null && !keepRunning())
                 {
                     result.Cancelled = true;
                     result.Elapsed = DateTime.Now - t0;
@@ -173,7 +173,7 @@ namespace SolvaLio.VideoHelper
             _phase = 1;
             for (int i = 0; i < files.Count; i++)
             {
-                if (_cancel || verify != null && !verify())
+                if (_cancel || keepRunning != null && !keepRunning())
                 {
                     result.Cancelled = true;
                     break;
@@ -300,7 +300,7 @@ namespace SolvaLio.VideoHelper
 
         // ---------- 复制（带进度回调，可取消） ----------
 
-        private static void CopyWithProgress(string src, string dest, Action<long, long> onBytes, Func<bool> verify)
+        private static void CopyWithProgress(string src, string dest, Action<long, long> onBytes, Func<bool> keepGoing)
         {
             long total = 0;
             // If the length cannot be read, total stays 0 and progress reports a fraction of 1
@@ -322,7 +322,7 @@ namespace SolvaLio.VideoHelper
                     long copied = 0;
                     while (true)
                     {
-                        if (verify != null && !verify()) throw new OperationCanceledException();
+                        if (keepGoing != null && !keepGoing()) throw new OperationCanceledException();
                         int n = input.Read(buf, 0, buf.Length);
                         if (n <= 0) break;
                         output.Write(buf, 0, n);

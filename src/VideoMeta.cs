@@ -43,15 +43,15 @@ namespace SolvaLio.VideoHelper
 
         /// <summary>
         /// Index i of the result holds files[i]'s info, or null where ffprobe fails or finds no
-        /// video stream. verify is checked before each file; once it returns false the files
+        /// video stream. keepGoing is checked before each file; once it returns false the files
         /// probed so far are returned, so the array can be shorter than files.
         /// </summary>
-        public static VideoInfo[] ProbeAll(List<string> files, Action<int, int, string, double> report, Func<bool> verify)
+        public static VideoInfo[] ProbeAll(List<string> files, Action<int, int, string, double> report, Func<bool> keepGoing)
         {
             List<VideoInfo> infos = new List<VideoInfo>();
             for (int i = 0; i < files.Count; i++)
             {
-                if (verify != null && !verify()) break;
+                if (keepGoing != null && !keepGoing()) break;
                 infos.Add(Probe(files[i]));
                 if (report != null) report(i + 1, files.Count, Path.GetFileName(files[i]), 0);
             }

@@ -83,7 +83,7 @@ namespace SolvaLio.VideoHelper.Tests
         }
 
         /// <summary>
-        /// A run with a verify that keeps going, as the window's does until FinishRun.
+        /// A run with a keepRunning that stays true, as the window's does until FinishRun.
         /// </summary>
         private ClassifyResult Run(GroupMode group, SubMode sub, FileOp op = FileOp.Copy, bool subfolders = false)
         {
@@ -217,7 +217,7 @@ namespace SolvaLio.VideoHelper.Tests
         {
             Add(null, "big.mp4", 3 << 20);
             Classifier clf = new Classifier(Options(GroupMode.None, SubMode.None));
-            // 复制途中（第一块写完后）点「取消」；verify 像窗口那样一直为 true
+            // 复制途中（第一块写完后）点「取消」；keepRunning 像窗口那样一直为 true
             ClassifyResult r = clf.Run(delegate (int done, int total, string name, double frac)
             {
                 if (frac > 0) clf.Cancel();
