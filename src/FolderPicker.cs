@@ -110,7 +110,7 @@ namespace SolvaLio.VideoHelper
             // Logging must never throw into the picker, so every failure here is swallowed.
             try
             {
-                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "元圭视频助手");
+                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppInfo.DataDirName);
                 Directory.CreateDirectory(dir); // 幂等
                 File.AppendAllText(Path.Combine(dir, "diag.log"),
                     DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  [FolderPicker] " + ex.GetType().Name
